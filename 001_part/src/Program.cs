@@ -182,8 +182,8 @@ internal static class Cli
             // catch and exits Internal.
             var install = FindInstallation(discovery, options.InstallId);
             // A null install is allowed through only for uninstall, which handles `all` and
-            // reports not_found itself.
-            if (install is null && options.Command != "uninstall") return Error("not_found", "Install id was not found.", NotFound);
+            // reports not_found itself, and for an unknown subcommand, which ends as invalid_args.
+            if (install is null && options.Command is "status" or "plan" or "install" or "verify") return Error("not_found", "Install id was not found.", NotFound);
             if (options.Command is "status") return Write(new StatusResult(true, install!), AgentJsonContext.Default.StatusResult);
             if (options.Command is "plan")
             {

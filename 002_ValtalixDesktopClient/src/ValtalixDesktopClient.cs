@@ -388,7 +388,7 @@ public sealed class ValtalixDesktopClient : IDisposable
             // Flags may be absent, but the hello must list at least one protocol and have
             // non-blank text fields.
             if (deserialized is DesktopHello hello &&
-                (hello.Protocols.Count == 0 ||
+                (hello.Protocols is not { Count: > 0 } ||
                  string.IsNullOrWhiteSpace(hello.AppVersion) ||
                  string.IsNullOrWhiteSpace(hello.Environment) ||
                  string.IsNullOrWhiteSpace(hello.ApiBaseUrl) ||

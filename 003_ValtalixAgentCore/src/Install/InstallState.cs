@@ -12,4 +12,8 @@ public enum InstallState
     Broken,
     ForeignEntry,
     Unsupported,
+    /// <summary>The receipt names another payload id; install refuses to overwrite it.</summary>
+    DifferentPayload,
+    /// <summary>A stub payload in place that is deliberately not registered; verify counts it as success.</summary>
+    StubOnly,
 }

@@ -1,4 +1,5 @@
 using System.Formats.Asn1;
+using Microsoft.Win32.SafeHandles;
 using Valtalix.Desktop.Client;
 
 namespace Valtalix.Agent.Core.Security;
@@ -22,6 +23,12 @@ public static class Authenticode
         FileStream held, string expectedPublisher, TimeSpan timeout)
         => Valtalix.Desktop.Client.Authenticode.VerifyCodeSigning(
             held.Name, held.SafeFileHandle, expectedPublisher, timeout);
+
+    /// <summary>Verify an open handle of the named file, bounded by the timeout; the shape
+    /// PayloadSeal takes as its signature check.</summary>
+    public static SignatureVerificationResult VerifyCodeSigning(
+        string file, SafeFileHandle handle, string expectedPublisher, TimeSpan timeout)
+        => Valtalix.Desktop.Client.Authenticode.VerifyCodeSigning(file, handle, expectedPublisher, timeout);
 
     public static string? ExactCommonName(string distinguishedName)
         => Valtalix.Desktop.Client.Authenticode.ExactCommonName(distinguishedName);

@@ -1,0 +1,35 @@
+using System.Text.Json;
+using Valtalix.Agent.Core.Install;
+
+namespace Valtalix.Agent.Core.Orcad;
+
+/// <summary>
+/// Every OrCAD installation on the machine loads the payload, the pointer file and the shim from
+/// the one ProgramData\Valtalix folder. The payload receipts' install ids are the reference count:
+/// only the last installation may remove what they share.
+/// </summary>
+public static class OrcadReceiptReferences
+{
+    /// <summary>
+    /// True when a receipt in any payload version folder still names an installation other than
+    /// <paramref name="installId"/>. Every version counts, so a superseded folder that could not be
+    /// removed still keeps the shared files for the installation it names.
+    /// </summary>
+    public static bool HasOtherInstall(string programData, string installId)
+    {
+        var orcad = Path.Combine(programData, "Valtalix", "orcad");
+        if (!Directory.Exists(orcad)) return false;
+        var verify = new Verify();
+        foreach (var directory in Directory.EnumerateDirectories(orcad))
+        {
+            // A receipt that cannot be read names nobody; it is the same as none.
+            try
+            {
+                if (verify.ReadReceipt(directory)?.InstallIds?.Any(id => !string.Equals(id, installId, StringComparison.Ordinal)) == true)
+                    return true;
+            }
+            catch (JsonException) { }
+        }
+        return false;
+    }
+}
