@@ -30,14 +30,16 @@ public sealed class InstallAllPolicyTests
     [InlineData(InstallAllMode.FirstRun, "high", InstallState.StubOnly, true, true, "installed")]
     [InlineData(InstallAllMode.FirstRun, "high", InstallState.NewerThanBundled, false, true, "skipped")]
     [InlineData(InstallAllMode.Update, "high", InstallState.DifferentPayload, false, true, "skipped")]
-    [InlineData(InstallAllMode.FirstRun, "high", InstallState.ForeignEntry, false, true, "skipped")]
+    [InlineData(InstallAllMode.FirstRun, "high", InstallState.Unsupported, false, true, "skipped")]
     [InlineData(InstallAllMode.FirstRun, "high", InstallState.NotInstalled, true, true, "installed")]
     [InlineData(InstallAllMode.Update, "high", InstallState.NotInstalled, true, true, "skipped")]
+    [InlineData(InstallAllMode.Update, "high", InstallState.ForeignEntry, true, true, "skipped")]
     [InlineData(InstallAllMode.Update, "high", InstallState.Outdated, true, true, "installed")]
     [InlineData(InstallAllMode.Update, "high", InstallState.Broken, true, true, "installed")]
     public void Decide_follows_the_tool_the_plan_and_the_mode(InstallAllMode mode, string kind, InstallState? state, bool canInstall, bool registers, string action)
     {
-        var plan = state is { } planned ? new InstallPlan(planned, canInstall, null, "1.0.0") : null;
+        // Only a receipt gives an installed version; these two states here stand for none.
+        var plan = state is { } planned ? new InstallPlan(planned, canInstall, null, planned is InstallState.NotInstalled or InstallState.ForeignEntry ? null : "1.0.0") : null;
 
         var decision = InstallAllPolicy.Decide(mode, Tool(kind), Manifest, registers, plan);
 

@@ -67,7 +67,7 @@ public static class AltiumLayoutSeed
             {
                 var start = lines.FindIndex(line => IsHeader(line, Frame));
                 var index = lines.FindIndex(start + 1, line => line.Trim().StartsWith("Panels=", StringComparison.OrdinalIgnoreCase));
-                // The frame section exists but has no Panels line (it lists Projects, so it has one).
+                // The frame lists Projects (checked above), so its Panels line exists.
                 lines[index] = lines[index].TrimEnd().TrimEnd(',') + "," + Panel;
             }
             var newLine = text.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";

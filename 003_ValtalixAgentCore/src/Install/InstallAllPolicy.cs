@@ -44,9 +44,14 @@ public static class InstallAllPolicy
 
     private static string NoPayload(string product) => "no " + ProductName(product) + " extension was given to install (--payload-dir)";
 
-    /// <summary>For installations handed to the elevated agent that it did not report back.</summary>
-    public static string DeferredFailureReason(string code, string message) =>
-        "the elevated Valtalix agent did not install it: " + message.TrimEnd('.') + " (" + code + ")";
+    /// <summary>
+    /// For installations handed to the elevated agent that it did not report back. A child that
+    /// finished ("ok", no message) but left a target out, or whose summary could not be read, has
+    /// no failure of its own to name.
+    /// </summary>
+    public static string DeferredFailureReason(string code, string message) => message.Length == 0
+        ? "the elevated Valtalix agent did not report it (" + code + ")"
+        : "the elevated Valtalix agent did not install it: " + message.TrimEnd('.') + " (" + code + ")";
 
     /// <summary>
     /// Whether install-all changes this installation. Only a first run gives the extension to a
@@ -69,7 +74,9 @@ public static class InstallAllPolicy
         if (plan.State == InstallState.DifferentPayload)
             return Skip("a different Valtalix extension is installed; left alone");
         if (!plan.CanInstall) return Skip("the extension cannot be installed here (" + (plan.Reason ?? plan.State.ToString()) + ")");
-        if (mode == InstallAllMode.Update && plan.State == InstallState.NotInstalled) return Skip(NotInUpdateReason);
+        // Without a receipt the tool does not have the extension, even where someone else's entry sits.
+        if (mode == InstallAllMode.Update && plan.InstalledVersion is null && plan.State is InstallState.NotInstalled or InstallState.ForeignEntry)
+            return Skip(NotInUpdateReason);
         return new(true, InstallAllTarget.Installed, plan.State switch
         {
             InstallState.NotInstalled => "installing extension " + manifest.Version,

@@ -117,14 +117,15 @@ public sealed class CapAutoLoadStrategy(WritePolicy policy) : IOrcadHookStrategy
 
     /// <summary>
     /// The installed payload: the highest version folder under ProgramData\Valtalix\orcad holding a
-    /// receipt (a staging or emptied folder has none). Null when there is none.
+    /// receipt (a staging or emptied folder has none; a transaction's backup copy is skipped). Null
+    /// when there is none.
     /// </summary>
     public static string? InstalledPayloadPath(string programData)
     {
         var orcad = Path.Combine(programData, "Valtalix", "orcad");
         if (!Directory.Exists(orcad)) return null;
         return Directory.EnumerateDirectories(orcad)
-            .Where(directory => File.Exists(Path.Combine(directory, ReceiptName)))
+            .Where(directory => !directory.EndsWith(".valtalix-backup", StringComparison.Ordinal) && File.Exists(Path.Combine(directory, ReceiptName)))
             .OrderByDescending(directory => Path.GetFileName(directory), Comparer<string>.Create(PayloadVersions.Compare))
             .FirstOrDefault();
     }

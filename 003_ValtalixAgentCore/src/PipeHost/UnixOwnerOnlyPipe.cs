@@ -18,9 +18,10 @@ public static class UnixOwnerOnlyPipe
     /// open. With <paramref name="first"/> a socket another pipe-host still serves is refused; a
     /// socket file left by one that was killed is removed, since it would block the path for good.
     /// </summary>
-    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public static NamedPipeServerStream Create(string path, bool first)
     {
+        // Windows has ACLs on the pipe itself: OwnerOnlyPipe.
+        if (OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
         var folder = Path.GetDirectoryName(path) ?? throw new IOException(path + " has no folder.");
         Directory.CreateDirectory(folder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         if ((File.GetUnixFileMode(folder) & OthersAccess) != 0)
