@@ -580,11 +580,15 @@ internal static class Cli
                 // The bytes are read before the transaction writes the new file. Inspect then
                 // decides whether the entry is updated in place or created from scratch.
                 if (File.Exists(systemExtension)) existingSystemExtension = File.ReadAllBytes(systemExtension);
-                // Altium host assemblies must not sit beside the extension; any found here are reported.
+                // Altium host assemblies must not sit beside the extension; any found here are removed and reported.
                 foreach (var leftover in new[] { "Altium.SDK.dll", "Altium.SDK.Interfaces.dll", "Altium.Controls.Wpf.dll" })
                 {
                     if (File.Exists(Path.Combine(directory, leftover)))
+                    {
+                        policyLog.Demand(Path.Combine(directory, leftover));
+                        File.Delete(Path.Combine(directory, leftover));
                         Console.Error.WriteLine($"Valtalix removed forbidden Altium host assembly '{leftover}' from the extension folder.");
+                    }
                 }
             }
             var transaction = new InstallTransaction(replacer, policyLog);

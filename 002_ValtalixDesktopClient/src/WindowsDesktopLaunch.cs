@@ -21,13 +21,9 @@ internal static class WindowsDesktopLaunch
     /// Starts <paramref name="exe"/> with --background, outside the host's job, console and
     /// process group, and keeps no handle to it. Throws Win32Exception when it cannot start.
     /// </summary>
+    [SupportedOSPlatform("windows")]
     internal static void Start(string exe)
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("Valtalix Desktop is launched this way only on Windows.");
-        }
-
         const uint detached = DetachedProcess | CreateNewProcessGroup | CreateUnicodeEnvironment;
         // A job that forbids breakaway refuses the flag with access denied; the process is then
         // started inside the job rather than not at all.

@@ -4,6 +4,7 @@ using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
 using Valtalix.Agent.Core.Elevation;
+using Valtalix.Agent.Core.Install;
 using Valtalix.Agent.Core.Json;
 using Valtalix.Agent.Core.PipeHost;
 
@@ -113,6 +114,21 @@ public sealed class AgentTests
         Assert.Equal((0, "not-installed"), (exit, Json(stdout).GetProperty("state").GetString()));
     }
 
+    [Fact]
+    public async Task InstallRemovesAnAltiumHostAssemblyFromTheFolderSoUninstallCanFinish()
+    {
+        using var root = new DevRoot();
+        Directory.CreateDirectory(root.PayloadDirectory);
+        File.WriteAllText(Path.Combine(root.PayloadDirectory, "Altium.SDK.dll"), "host");
+        string[] target = ["--root", root.Root, "--install-id", DevRoot.AltiumId];
+
+        var (exit, _, stderr) = await CliRunner.RunAsync(["install", .. target, "--payload-dir", root.Payload("1.0.0")]);
+        Assert.Equal(0, exit);
+        Assert.Contains("removed forbidden Altium host assembly 'Altium.SDK.dll'", stderr);
+        Assert.False(File.Exists(Path.Combine(root.PayloadDirectory, "Altium.SDK.dll")));
+        Assert.Equal(0, (await CliRunner.RunAsync(["uninstall", .. target])).Exit);
+    }
+
     [Theory]
     [InlineData("", 5, "invalid_args")]
     [InlineData("--json", 5, "invalid_args")]
@@ -125,11 +141,45 @@ public sealed class AgentTests
     [InlineData("verify-signature --file relative.exe", 5, "invalid_args")]
     [InlineData("verify-signature --file /bin/ls --extra", 5, "invalid_args")]
     [InlineData("verify-signature --file /bin/ls", 5, "unsupported")]
+    [InlineData("install-all", 5, "invalid_args")]
+    [InlineData("install-all --mode First-Run", 5, "invalid_args")]
+    [InlineData("version --result-pipe /tmp/not-a-pipe", 5, "invalid_args")]
     public async Task ArgumentsAreChecked(string args, int expectedExit, string expectedCode)
     {
         var (exit, stdout, _) = await CliRunner.RunAsync(args.Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
         Assert.Equal((expectedExit, expectedCode), (exit, Code(stdout)));
+    }
+
+    /// <summary>
+    /// Each product has exactly one folder, and the elevated child's --payload must name that folder's
+    /// id and version; anything else stops before a file is touched.
+    /// </summary>
+    [Theory]
+    [InlineData("plan")]
+    [InlineData("install", "--payload-dir", "P", "--payload-dir", "P")]
+    [InlineData("install", "--payload-dir", "P", "--payload", "valtalix-altium-designer@2.0.0")]
+    public async Task PayloadFoldersAreCheckedBeforeAnyChange(params string[] args)
+    {
+        using var root = new DevRoot();
+        var payload = root.Payload("1.0.0");
+        var (exit, stdout, _) = await CliRunner.RunAsync([.. args.Select(a => a == "P" ? payload : a), "--root", root.Root, "--install-id", DevRoot.AltiumId]);
+
+        Assert.Equal((5, "invalid_args"), (exit, Code(stdout)));
+        Assert.False(Directory.Exists(root.PayloadDirectory));
+    }
+
+    [Fact]
+    public async Task InstallAllTargetsOnlyInstallationsNamedByTheirOpaqueId()
+    {
+        using var root = new DevRoot();
+        string[] run = ["install-all", "--mode", "first-run", "--root", root.Root, "--payload-dir", root.Payload("1.0.0"), "--targets"];
+
+        var (_, stdout, _) = await CliRunner.RunAsync([.. run, DevRoot.AltiumId]);
+        Assert.Empty(Json(stdout).GetProperty("targets").EnumerateArray());
+
+        (_, stdout, _) = await CliRunner.RunAsync([.. run, "other, " + InstallIdentity.OpaqueId(DevRoot.AltiumId)]);
+        Assert.Equal("installed", Assert.Single(Json(stdout).GetProperty("targets").EnumerateArray()).GetProperty("action").GetString());
     }
 
     [Theory]

@@ -23,9 +23,12 @@ public sealed class DesktopClientTests
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
     private static ValtalixDesktopClient Client(string pipe, int minTtl = 300, bool launch = true,
-        Func<NamedPipeClientStream, BrokerServerIdentity?>? identity = null) =>
+        Func<NamedPipeClientStream, BrokerServerIdentity?>? identity = null,
+        SignatureVerificationResult verdict = SignatureVerificationResult.Trusted, bool unsigned = false, int requestMs = 30_000) =>
         new(new ValtalixDesktopClientOptions
         {
+            AllowUnsignedBroker = unsigned,
+            RequestTimeout = TimeSpan.FromMilliseconds(requestMs),
             Product = "kicad-test",
             ProductVersion = "9.0",
             ExtensionId = "ext.test",
@@ -35,7 +38,7 @@ public sealed class DesktopClientTests
             MinimumTokenTtlSeconds = minTtl,
             LaunchDesktopIfNotRunning = launch,
             ServerIdentityOverride = identity,
-            SignatureVerifierOverride = identity is null ? null : (_, _, _) => SignatureVerificationResult.Trusted,
+            SignatureVerifierOverride = identity is null ? null : (_, _, _) => verdict,
         });
 
     [Fact]
@@ -292,6 +295,138 @@ public sealed class DesktopClientTests
         Assert.Equal(expected, image.Verify().ToString());
 
         Assert.False(BrokerTrustCache.TryGet(image.Key, out _));
+    }
+
+    // The trust decision comes before the write: a rejected, unidentified or unanswered check sends
+    // nothing; AllowUnsignedBroker skips the check.
+    [Theory]
+    [InlineData(SignatureVerificationResult.Invalid, true, false, "untrusted_broker")]
+    [InlineData(SignatureVerificationResult.Trusted, false, false, "untrusted_broker")]
+    [InlineData(SignatureVerificationResult.TimedOut, true, false, "broker_verify_timeout")]
+    [InlineData(SignatureVerificationResult.Invalid, true, true, "signed_in")]
+    public async Task BrokerTrustDecidesBeforeAnythingIsSent(SignatureVerificationResult verdict, bool identified, bool unsigned, string outcome)
+    {
+        await using var broker = new TestBroker(_ => Ok(Hello));
+        using var client = Client(broker.Pipe, verdict: verdict, unsigned: unsigned,
+            identity: _ => identified ? new BrokerServerIdentity("/absent/" + Guid.NewGuid(), "1@2") : null);
+
+        Assert.Equal(outcome, await Outcome(async () => (await client.HelloAsync()).State));
+        Assert.Equal(unsigned ? 1 : 0, broker.Requests.Count);
+    }
+
+    // The request timeout bounds the write and read; an upload gets at least five minutes.
+    [Theory]
+    [InlineData("hello", "broker_unavailable")]
+    [InlineData("upload", "sb_1")]
+    public async Task SlowReplyTimesOutExceptForAnUpload(string call, string outcome)
+    {
+        await using var broker = new TestBroker(_ => { Thread.Sleep(800); return Ok(call == "hello" ? Hello : """{"bundleId":"sb_1"}"""); });
+        using var client = Client(broker.Pipe, requestMs: 200);
+
+        Assert.Equal(outcome, await Outcome(async () =>
+            call == "hello" ? (await client.HelloAsync()).State : await client.UploadSupportBundleAsync("org")));
+    }
+
+    // The broker is pinned to its open image: one that has barely run, whose image changed under
+    // the pin, or that exited during the check is not trusted.
+    [Theory]
+    [InlineData(1_000_000UL, false, false, true)]
+    [InlineData(999_999UL, false, false, false)]
+    [InlineData(1_000_000UL, true, false, false)]
+    [InlineData(1_000_000UL, false, true, false)]
+    public async Task PinnedBrokerIsTrustedOnlyAsItsRunningImage(ulong cycles, bool swapped, bool exited, bool trusted)
+    {
+        string first = Path.GetTempFileName(), second = Path.GetTempFileName();
+        File.WriteAllText(second, "another image");
+        try
+        {
+            var probe = new FakeProcess(cycles, exited, first, swapped ? second : first);
+            using var pipe = new NamedPipeClientStream("unused");
+            var result = await BrokerTrust.ValidateAsync(pipe,
+                new BrokerTrustPolicy(false, TimeSpan.FromSeconds(5), (_, _, _) => SignatureVerificationResult.Trusted) { ProcessProbe = probe },
+                CancellationToken.None);
+            Assert.Equal(trusted, result == BrokerTrustResult.Trusted);
+        }
+        finally { File.Delete(first); File.Delete(second); }
+    }
+
+    // Only a missing pipe launches Desktop, once; then connecting is retried until it answers.
+    [Theory]
+    [InlineData("", "true", "app_not_installed")]
+    [InlineData("/opt/desktop", "false", "broker_unavailable")]
+    [InlineData("/opt/desktop", "throw", "app_launch_failed")]
+    [InlineData("/opt/desktop", "true", "answered")]
+    public async Task LaunchRetryLaunchesOnceAfterAMissingPipe(string exe, string launch, string outcome)
+    {
+        int connects = 0, launches = 0;
+        Task<string> Connect() => ++connects < 3
+            ? Task.FromException<string>(new BrokerPipeNotFoundException("absent", new IOException()))
+            : Task.FromResult("answered");
+        bool Launch(string _) { launches++; return launch == "throw" ? throw new IOException() : launch == "true"; }
+
+        Assert.Equal(outcome, await Outcome(() => DesktopLaunchRetry.ConnectAsync(Connect, exe, Launch, CancellationToken.None)));
+        Assert.Equal(exe == "" ? 0 : 1, launches);
+    }
+
+    [Theory]
+    [InlineData("CN=Valtalix Inc, O=Valtalix Inc, C=US", "Valtalix Inc")]
+    [InlineData("O=Org, CN = Signer Name , C=US", "Signer Name")]
+    [InlineData("O=Valtalix Inc, OU=CN", null)]
+    [InlineData("OU=XCN=Valtalix Inc", null)]
+    public void CommonNameIsTheFirstWholeCnPart(string subject, string? name) =>
+        Assert.Equal(name, Authenticode.ExactCommonName(subject));
+
+    // A check that never answers is TimedOut (its worker is cancelled), apart from a rejection.
+    [Theory]
+    [InlineData("pass", SignatureVerificationResult.Valid)]
+    [InlineData("throw", SignatureVerificationResult.Invalid)]
+    [InlineData("hang", SignatureVerificationResult.TimedOut)]
+    public void DeadlineKeepsTimeoutApartFromRejection(string verify, SignatureVerificationResult expected) =>
+        Assert.Equal(expected, Authenticode.RunWithDeadline(token => verify switch
+        {
+            "pass" => true,
+            "throw" => throw new InvalidOperationException(),
+            _ => !token.WaitHandle.WaitOne(TimeSpan.FromSeconds(10)),
+        }, TimeSpan.FromMilliseconds(200)));
+
+    // Bad options fail at construction; the TTL bounds are 0 and 3600, a zero cache age is "off".
+    [Theory]
+    [InlineData(" ", 5, 0, 300, false)]
+    [InlineData("p", 0, 0, 300, false)]
+    [InlineData("p", 5, -1, 300, false)]
+    [InlineData("p", 5, 0, 3601, false)]
+    [InlineData("p", 5, 0, -1, false)]
+    [InlineData("p", 5, 0, 3600, true)]
+    public void OptionsAreCheckedAtConstruction(string product, int connectSeconds, int cacheSeconds, int minTtl, bool valid)
+    {
+        var error = Record.Exception(() => new ValtalixDesktopClient(new ValtalixDesktopClientOptions
+        {
+            Product = product, ProductVersion = "1", ExtensionId = "e", ExtensionVersion = "1",
+            ConnectTimeout = TimeSpan.FromSeconds(connectSeconds), TrustCacheMaxAge = TimeSpan.FromSeconds(cacheSeconds),
+            MinimumTokenTtlSeconds = minTtl,
+        }));
+        Assert.Equal(valid, error is null);
+        if (!valid) Assert.IsAssignableFrom<ArgumentException>(error);
+    }
+
+    /// <summary>The result, or the code of the ValtalixDesktopException thrown instead.</summary>
+    private static async Task<string> Outcome(Func<Task<string>> call)
+    {
+        try { return await call(); }
+        catch (ValtalixDesktopException exception) { return exception.Code; }
+    }
+
+    /// <summary>A process probe that answers for one held-open process reading the given image paths in turn.</summary>
+    private sealed class FakeProcess(ulong cycles, bool exited, params string[] paths) : IBrokerProcessProbe, IBrokerProcess
+    {
+        private int _reads;
+        public uint? ServerProcessId(NamedPipeClientStream pipe) => 4242;
+        public IBrokerProcess? Open(uint processId) => this;
+        public long? StartTimeUtcTicks() => 1;
+        public string? ImagePath() => paths[_reads++];
+        public ulong? CycleTime() => cycles;
+        public bool ExitsWithin(TimeSpan timeout) => exited;
+        public void Dispose() { }
     }
 
     /// <summary>A broker image in a temp file, checked by a counting verifier on a test clock.</summary>

@@ -125,8 +125,9 @@ public sealed class InstallTests
     }
 
     [Theory]
-    // receipt id/version (null: none), receipt's files match, receipt says registered, system-extension entry, targetVersions
+    // receipt id/version (null: none), receipt's files match, receipt says registered, system-extension entry, targetVersions, payload folder
     [InlineData(null, null, false, true, RegistryEntryKind.Missing, null, InstallState.NotInstalled)]
+    [InlineData(null, null, false, true, RegistryEntryKind.Missing, null, InstallState.Broken, true)]
     [InlineData(null, null, false, true, RegistryEntryKind.Foreign, null, InstallState.ForeignEntry)]
     [InlineData(null, null, false, true, RegistryEntryKind.Ours, null, InstallState.Broken)]
     [InlineData("p", "1.2.0", true, true, RegistryEntryKind.Ours, null, InstallState.Current)]
@@ -140,12 +141,12 @@ public sealed class InstallTests
     [InlineData("p", "1.10.0", true, true, RegistryEntryKind.Ours, null, InstallState.NewerThanBundled)]
     [InlineData("q", "1.2.0", true, true, RegistryEntryKind.Ours, null, InstallState.DifferentPayload)]
     public void PlannerDecidesTheState(string? receiptId, string? receiptVersion, bool matches, bool registered,
-        RegistryEntryKind entry, string? targets, InstallState expected)
+        RegistryEntryKind entry, string? targets, InstallState expected, bool folder = false)
     {
         var manifest = new PayloadManifest(1, "p", "altium-designer", "1.2.0", false, targets, null, new("altium-system-extension"), []);
         var receipt = receiptId is null ? null : new InstallReceipt(receiptId, receiptVersion!, [], null, registered);
         var plan = new InstallPlanner().Plan(manifest, "24.1.2", receipt, matches, RegistryEntryKind.Ours,
-            new AltiumSystemExtensionState(entry, 0, null), true);
+            new AltiumSystemExtensionState(entry, 0, null), folder);
         Assert.Equal(expected, plan.State);
         Assert.Equal(expected is not (InstallState.NewerThanBundled or InstallState.DifferentPayload or InstallState.Unsupported), plan.CanInstall);
         Assert.Equal(receiptVersion, plan.InstalledVersion);

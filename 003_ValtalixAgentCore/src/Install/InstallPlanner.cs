@@ -31,9 +31,9 @@ public sealed class InstallPlanner
         if (receipt is null)
         {
             // Without a receipt nothing is ours: an empty spot is not installed, an entry someone
-            // else wrote is foreign, and our own entry without files is broken.
+            // else wrote is foreign, and our own entry or payload folder without a receipt is broken.
             if (foreign) return new(InstallState.ForeignEntry, true, "foreign_entry", null);
-            if (systemExtension?.Identity == RegistryEntryKind.Ours) return new(InstallState.Broken, true, "receipt_missing", null);
+            if (systemExtension?.Identity == RegistryEntryKind.Ours || payloadDirectoryExists) return new(InstallState.Broken, true, "receipt_missing", null);
             return new(InstallState.NotInstalled, true, null, null);
         }
         var installed = receipt.Version;

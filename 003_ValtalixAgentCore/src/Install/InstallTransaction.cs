@@ -95,7 +95,11 @@ public sealed class InstallTransaction(IAtomicReplacer replacer, WritePolicy pol
             }
 
             var installIds = (previous?.InstallIds ?? []).Append(installId).OfType<string>().Distinct(StringComparer.Ordinal).ToArray();
-            WriteReceipt(Path.Combine(directory, ReceiptName), new InstallReceipt(
+            // Written as Uninstall rewrites it: default serializer options, staged and renamed so a
+            // crash never leaves half a receipt.
+            var receipt = Path.Combine(directory, ReceiptName);
+            policy.Demand(receipt);
+            Uninstall.WriteReceipt(receipt, new InstallReceipt(
                 manifest.Id!, manifest.Version!, manifest.Files!, agentVersion, registered,
                 installIds.Length == 0 ? null : installIds));
         }
@@ -168,18 +172,4 @@ public sealed class InstallTransaction(IAtomicReplacer replacer, WritePolicy pol
     }
 
     private static string Normalize(string path) => path.Replace('\\', '/');
-
-    /// <summary>Default serializer options, as Verify and Uninstall read it; staged and renamed so a
-    /// crash never leaves half a receipt.</summary>
-    private void WriteReceipt(string path, InstallReceipt receipt)
-    {
-        policy.Demand(path);
-        var staging = path + ".staging-" + Guid.NewGuid().ToString("N");
-        using (var stream = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-        {
-            JsonSerializer.Serialize(stream, receipt);
-            stream.Flush(flushToDisk: true);
-        }
-        File.Move(staging, path, overwrite: true);
-    }
 }

@@ -136,7 +136,7 @@ public sealed class Uninstall
         return true;
     }
 
-    private static bool HashMatches(string path, string sha256)
+    internal static bool HashMatches(string path, string sha256)
     {
         using var stream = File.OpenRead(path);
         return string.Equals(
@@ -145,7 +145,7 @@ public sealed class Uninstall
             StringComparison.OrdinalIgnoreCase);
     }
 
-    private static void WriteReceipt(string receiptPath, InstallReceipt receipt)
+    internal static void WriteReceipt(string receiptPath, InstallReceipt receipt)
     {
         // The receipt is written to a unique staging file and moved over the old one, so a crash
         // never leaves a half-written receipt.

@@ -69,8 +69,7 @@ public sealed class PayloadFolder
             if (!File.Exists(path)) { problems.Add($"{file.Path} is missing"); continue; }
             // The size is optional; when given it is checked before the file is hashed.
             if (file.Size is { } size && new FileInfo(path).Length != size) { problems.Add($"{file.Path} has the wrong size"); continue; }
-            using var stream = File.OpenRead(path);
-            if (!string.Equals(Convert.ToHexString(SHA256.HashData(stream)), file.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (!Uninstall.HashMatches(path, file.Sha256))
                 problems.Add($"{file.Path} has the wrong SHA-256");
         }
         foreach (var expected in Manifest.ExpectedFiles ?? [])
