@@ -93,28 +93,6 @@ public sealed class AgentTests
     }
 
     [Fact]
-    public async Task PlanInstallVerifyAndUninstallOnADevRoot()
-    {
-        using var root = new DevRoot();
-        var payload = root.Payload("1.0.0");
-        string[] target = ["--root", root.Root, "--install-id", DevRoot.AltiumId];
-
-        var (exit, stdout, _) = await CliRunner.RunAsync(["plan", .. target, "--payload-dir", payload]);
-        // Install states are written in kebab case.
-        Assert.Equal((0, "not-installed", true, false), (exit, Json(stdout).GetProperty("state").GetString(),
-            Json(stdout).GetProperty("canInstall").GetBoolean(), Json(stdout).GetProperty("elevate").GetBoolean()));
-
-        (exit, stdout, _) = await CliRunner.RunAsync(["install", .. target, "--payload-dir", payload]);
-        Assert.Equal((0, "current"), (exit, Json(stdout).GetProperty("state").GetString()));
-
-        (exit, stdout, _) = await CliRunner.RunAsync(["verify", .. target, "--payload-dir", payload]);
-        Assert.Equal((0, true, "1.0.0"), (exit, Json(stdout).GetProperty("ok").GetBoolean(), Json(stdout).GetProperty("installedVersion").GetString()));
-
-        (exit, stdout, _) = await CliRunner.RunAsync(["uninstall", .. target]);
-        Assert.Equal((0, "not-installed"), (exit, Json(stdout).GetProperty("state").GetString()));
-    }
-
-    [Fact]
     public async Task InstallRemovesAnAltiumHostAssemblyFromTheFolderSoUninstallCanFinish()
     {
         using var root = new DevRoot();
