@@ -314,13 +314,14 @@ public sealed class DesktopClientTests
         Assert.Equal(unsigned ? 1 : 0, broker.Requests.Count);
     }
 
-    // The request timeout bounds the write and read; an upload gets at least five minutes.
+    // The request timeout bounds the write and read; an upload gets at least five minutes. The
+    // hello reply comes long after its timeout, so a late timer on a busy machine still fires first.
     [Theory]
     [InlineData("hello", "broker_unavailable")]
     [InlineData("upload", "sb_1")]
     public async Task SlowReplyTimesOutExceptForAnUpload(string call, string outcome)
     {
-        await using var broker = new TestBroker(_ => { Thread.Sleep(800); return Ok(call == "hello" ? Hello : """{"bundleId":"sb_1"}"""); });
+        await using var broker = new TestBroker(_ => { Thread.Sleep(call == "hello" ? 5000 : 800); return Ok(call == "hello" ? Hello : """{"bundleId":"sb_1"}"""); });
         using var client = Client(broker.Pipe, requestMs: 200);
 
         Assert.Equal(outcome, await Outcome(async () =>
