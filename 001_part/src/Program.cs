@@ -417,7 +417,7 @@ internal static class Cli
         }
         // The machine-wide data folder is fixed. A dev root only moves it under that root.
         var programData = root is null ? @"C:\ProgramData" : Path.Combine(root, "ProgramData");
-        var installed = CapAutoLoadStrategy.InstalledPayloadPath(programData);
+        var installed = CapAutoLoadStrategy.InstalledPayloadPath(programData, install.Id);
         if (installed is null) return InstalledPayload.FromReceipt(install.Product, null);
         InstallReceipt? receipt;
         try { receipt = verify.ReadReceipt(installed); }
@@ -444,7 +444,7 @@ internal static class Cli
         if (install.Product == "orcad-capture")
         {
             // Compare against the version that was actually copied, not the one this agent carries.
-            var actual = CapAutoLoadStrategy.InstalledToPlanAgainst(programData, payloadDirectory, manifest.Version);
+            var actual = CapAutoLoadStrategy.InstalledToPlanAgainst(programData, payloadDirectory, manifest.Version, install.Id);
             // For OrCAD both the directory and the version are replaced by what was actually
             // copied. Registration and the receipt below are then checked against that, not
             // against the bundled payload.

@@ -12,6 +12,8 @@ using Valtalix.Desktop.Client;
 
 var endpoint = ValtalixEndpoints.Broker;
 var signedIn = false;
+// The last bundle createSupportBundle made; uploadSupportBundle derives its id from it.
+byte[]? bundle = null;
 var context = BrokerJsonContext.Default;
 Console.Error.WriteLine($"Valtalix Desktop stand-in listening on {endpoint} (Ctrl+C stops it)");
 
@@ -76,14 +78,15 @@ BrokerResponse Answer(string line)
                 signedIn = true;
                 return Ack();
             case "createSupportBundle":
-                var bundle = MakeBundle();
+                bundle = MakeBundle();
                 Console.Error.WriteLine($"made a support bundle of {bundle.Length} bytes (kept in memory)");
                 return Ack();
             case "uploadSupportBundle":
                 var organization = JsonSerializer.Deserialize(line, context.BrokerUploadSupportBundleRequest)!.OrganizationId;
                 if (string.IsNullOrEmpty(organization)) return Fail("bad_request", "organizationId is required.");
-                // Nothing is uploaded: the id is derived from the bundle's own bytes.
-                var id = "sb_" + Convert.ToHexString(SHA256.HashData(MakeBundle()))[..20].ToLowerInvariant();
+                // Nothing is uploaded: the id is derived from the kept bundle's bytes (one is made when none was).
+                bundle ??= MakeBundle();
+                var id = "sb_" + Convert.ToHexString(SHA256.HashData(bundle))[..20].ToLowerInvariant();
                 return Ok(new SupportBundleUpload(id), context.SupportBundleUpload);
             case "revisionChanged":
             case "liveAnalysisStarted":

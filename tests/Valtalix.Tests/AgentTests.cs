@@ -137,6 +137,7 @@ public sealed class AgentTests
     [InlineData("plan")]
     [InlineData("install", "--payload-dir", "P", "--payload-dir", "P")]
     [InlineData("install", "--payload-dir", "P", "--payload", "valtalix-altium-designer@2.0.0")]
+    [InlineData("install", "--payload-dir", "")]
     public async Task PayloadFoldersAreCheckedBeforeAnyChange(params string[] args)
     {
         using var root = new DevRoot();

@@ -160,7 +160,7 @@ public sealed class CoreRulesTests
         Assert.Equal(effective, InstallAllModes.Parse(text) is { } mode ? InstallAllModes.Effective(mode, recorded) : null);
     }
 
-    /// <summary>Uninstall keeps a changed file with the receipt, and a folder with unlisted files.</summary>
+    /// <summary>Uninstall keeps a changed file with the receipt, and a folder with unlisted files; emptied subfolders go.</summary>
     [Theory]
     [InlineData("intact", true, true)]
     [InlineData("other-payload", false, false)]
@@ -173,8 +173,9 @@ public sealed class CoreRulesTests
         var dir = Directory.CreateTempSubdirectory("vt-").FullName;
         try
         {
-            var (file, receiptPath) = (Path.Combine(dir, "a.tcl"), Path.Combine(dir, ".valtalix-receipt.json"));
-            PayloadFile[] files = [new("a.tcl", Convert.ToHexString(SHA256.HashData("x"u8)))];
+            var (file, receiptPath) = (Path.Combine(dir, "lib", "a.tcl"), Path.Combine(dir, ".valtalix-receipt.json"));
+            Directory.CreateDirectory(Path.Combine(dir, "lib"));
+            PayloadFile[] files = [new("lib/a.tcl", Convert.ToHexString(SHA256.HashData("x"u8)))];
             if (change == "unsafe") files = [.. files, files[0] with { Path = "../a.tcl" }];
             var receipt = new InstallReceipt(change == "other-payload" ? "other" : "ours", "1.0.0", files);
             File.WriteAllText(receiptPath, JsonSerializer.Serialize(receipt));

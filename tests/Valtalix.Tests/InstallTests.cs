@@ -125,7 +125,7 @@ public sealed class InstallTests
     }
 
     [Theory]
-    // receipt id/version (null: none), receipt's files match, receipt says registered, system-extension entry, targetVersions, payload folder
+    // receipt id/version (null: none), receipt's files match, receipt says registered, system-extension entry, targetVersions, payload folder, tool version
     [InlineData(null, null, false, true, RegistryEntryKind.Missing, null, InstallState.NotInstalled)]
     [InlineData(null, null, false, true, RegistryEntryKind.Missing, null, InstallState.Broken, true)]
     [InlineData(null, null, false, true, RegistryEntryKind.Foreign, null, InstallState.ForeignEntry)]
@@ -133,6 +133,7 @@ public sealed class InstallTests
     [InlineData("p", "1.2.0", true, true, RegistryEntryKind.Ours, null, InstallState.Current)]
     [InlineData("p", "1.2.0", true, true, RegistryEntryKind.Ours, "24, >=26", InstallState.Current)]
     [InlineData("p", "1.2.0", true, true, RegistryEntryKind.Ours, ">=25 <30", InstallState.Unsupported)]
+    [InlineData("p", "1.2.0", true, true, RegistryEntryKind.Ours, ">=25 <30", InstallState.Current, false, "0.0.0")]
     [InlineData("p", "1.2.0", true, false, RegistryEntryKind.Missing, null, InstallState.StubOnly)]
     [InlineData("p", "1.2.0", true, true, RegistryEntryKind.Missing, null, InstallState.Broken)]
     [InlineData("p", "1.2.0", false, true, RegistryEntryKind.Ours, null, InstallState.Broken)]
@@ -141,11 +142,11 @@ public sealed class InstallTests
     [InlineData("p", "1.10.0", true, true, RegistryEntryKind.Ours, null, InstallState.NewerThanBundled)]
     [InlineData("q", "1.2.0", true, true, RegistryEntryKind.Ours, null, InstallState.DifferentPayload)]
     public void PlannerDecidesTheState(string? receiptId, string? receiptVersion, bool matches, bool registered,
-        RegistryEntryKind entry, string? targets, InstallState expected, bool folder = false)
+        RegistryEntryKind entry, string? targets, InstallState expected, bool folder = false, string tool = "24.1.2")
     {
         var manifest = new PayloadManifest(1, "p", "altium-designer", "1.2.0", false, targets, null, new("altium-system-extension"), []);
         var receipt = receiptId is null ? null : new InstallReceipt(receiptId, receiptVersion!, [], null, registered);
-        var plan = new InstallPlanner().Plan(manifest, "24.1.2", receipt, matches, RegistryEntryKind.Ours,
+        var plan = new InstallPlanner().Plan(manifest, tool, receipt, matches, RegistryEntryKind.Ours,
             new AltiumSystemExtensionState(entry, 0, null), folder);
         Assert.Equal(expected, plan.State);
         Assert.Equal(expected is not (InstallState.NewerThanBundled or InstallState.DifferentPayload or InstallState.Unsupported), plan.CanInstall);

@@ -127,6 +127,24 @@ public sealed class OrcadCliTests
     }
 
     [Fact]
+    public async Task An_update_for_one_installation_keeps_the_version_another_still_loads()
+    {
+        using var root = new OrcadRoot("SPB_23.1", "SPB_22.1");
+        var (old, newer) = (root.Payload("1.0.0"), root.Payload("1.2.0"));
+        await root.Run("install", "SPB_23.1", old);
+        await root.Run("install", "SPB_22.1", old);
+        Assert.Contains("kept superseded OrCAD payload 1.0.0", (await root.Run("install", "SPB_23.1", newer)).Stderr);
+        Assert.True(File.Exists(Path.Combine(root.Valtalix, "orcad", "1.0.0", "valtalix.tcl")));
+        Assert.Contains("\"state\":\"current\"", (await root.Run("verify", "SPB_22.1")).Stdout);
+
+        Assert.Equal(0, (await root.Run("uninstall", "SPB_23.1")).Exit);
+        Assert.True(File.Exists(Path.Combine(root.Valtalix, "bin", "valtalix-token.exe")));
+        Assert.Contains("\"state\":\"outdated\"", (await root.Run("plan", "SPB_22.1", newer)).Stdout);
+        Assert.Contains("removed superseded OrCAD payload 1.0.0", (await root.Run("install", "SPB_22.1", newer)).Stderr);
+        Assert.False(Directory.Exists(Path.Combine(root.Valtalix, "orcad", "1.0.0")));
+    }
+
+    [Fact]
     public async Task A_newer_payload_replaces_the_superseded_version_folder()
     {
         using var root = new OrcadRoot("SPB_23.1");

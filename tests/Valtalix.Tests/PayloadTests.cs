@@ -75,6 +75,7 @@ public sealed class PayloadTests : IDisposable
     [InlineData("null")]
     [InlineData("""{ "schema": 1, "product": "altium-designer", "version": "1.0.0", "registration": { "strategy": "x" }, "files": [] }""")]
     [InlineData("""{ "schema": 1, "id": "p", "product": "altium-designer", "version": "1.0.0", "registration": { "strategy": "x" } }""")]
+    [InlineData("""{ "schema": 1, "id": "p", "product": "altium-designer", "version": "1.0.0", "files": [] }""")]
     [InlineData("""{ "schema": 1, "id": "p", "product": "altium-designer", "version": "1.0.0", "registration": { "strategy": "x" }, "files": [], "runtime": { "kind": "k", "framework": 4, "path": "p" } }""")]
     public void BadManifestIsRefused(string? manifest)
     {

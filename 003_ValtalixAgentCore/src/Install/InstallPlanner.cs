@@ -59,13 +59,14 @@ public sealed class InstallPlanner
 /// otherwise comma-separated alternatives, each one or more space-separated conditions that must
 /// all hold: <c>&gt;=V</c>, <c>&gt;V</c>, <c>&lt;=V</c>, <c>&lt;V</c>, or a bare <c>V</c> that
 /// matches every version starting with those parts ("24" accepts 24.1.3). An unknown tool version
-/// is accepted, since nothing can be checked against it.
+/// (none, or the "0.0.0" discovery records when it cannot read one) is accepted, since nothing can
+/// be checked against it.
 /// </summary>
 internal static class PayloadTargets
 {
     public static bool Accepts(string? targetVersions, string? toolVersion)
     {
-        if (string.IsNullOrWhiteSpace(targetVersions) || targetVersions.Trim() == "*" || toolVersion is null) return true;
+        if (string.IsNullOrWhiteSpace(targetVersions) || targetVersions.Trim() == "*" || toolVersion is null or "0.0.0") return true;
         return targetVersions.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(alternative =>
             alternative.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(condition =>
             {

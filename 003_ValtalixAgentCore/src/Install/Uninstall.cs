@@ -129,6 +129,9 @@ public sealed class Uninstall
         }
 
         File.Delete(receiptPath);
+        // Subfolders left empty count as nothing; the longest paths go first, so children before parents.
+        foreach (var folder in Directory.EnumerateDirectories(payloadDirectory, "*", SearchOption.AllDirectories).OrderByDescending(folder => folder.Length).ToArray())
+            if (!Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
         // The non-recursive delete runs only on an empty folder, so unknown files keep the folder.
         if (!Directory.EnumerateFileSystemEntries(payloadDirectory).Any())
             Directory.Delete(payloadDirectory);

@@ -29,11 +29,13 @@ public sealed class PayloadFolder
     public string ManifestSha256 { get; }
 
     /// <summary>
-    /// Reads the manifest. A missing or unreadable manifest, or one without id, product, version or
-    /// files, throws <see cref="InvalidDataException"/>; read errors stay <see cref="IOException"/>.
+    /// Reads the manifest. A missing or unreadable manifest, or one without id, product, version,
+    /// files or registration, throws <see cref="InvalidDataException"/>; read errors stay <see cref="IOException"/>.
     /// </summary>
     public static PayloadFolder Open(string directory)
     {
+        // An empty name is a folder without the manifest, not a bad argument to GetFullPath.
+        if (directory.Length == 0) throw new InvalidDataException($"An empty payload folder name has no {ManifestFileName}.");
         var full = Path.GetFullPath(directory);
         var path = Path.Combine(full, ManifestFileName);
         if (!File.Exists(path))
@@ -49,8 +51,9 @@ public sealed class PayloadFolder
             || string.IsNullOrWhiteSpace(manifest.Id)
             || string.IsNullOrWhiteSpace(manifest.Product)
             || string.IsNullOrWhiteSpace(manifest.Version)
-            || manifest.Files is null)
-            throw new InvalidDataException($"{ManifestFileName} lacks its id, product, version or files.");
+            || manifest.Files is null
+            || manifest.Registration is null)
+            throw new InvalidDataException($"{ManifestFileName} lacks its id, product, version, files or registration.");
 
         return new PayloadFolder(full, manifest, Convert.ToHexStringLower(SHA256.HashData(bytes)));
     }

@@ -104,51 +104,60 @@ public sealed class CapAutoLoadStrategy(WritePolicy policy) : IOrcadHookStrategy
 
     /// <summary>
     /// The payload folder to plan against when the bundled one is not what is installed: the
-    /// highest version folder with a receipt, with its version. Null when that is the bundled
-    /// folder itself, or when nothing is installed.
+    /// folder <see cref="InstalledPayloadPath"/> gives for <paramref name="installId"/>, with its
+    /// version. Null when that is the bundled folder itself, or when nothing is installed.
     /// </summary>
-    public static (string Directory, string Version)? InstalledToPlanAgainst(string programData, string payloadDirectory, string bundledVersion)
+    public static (string Directory, string Version)? InstalledToPlanAgainst(string programData, string payloadDirectory, string bundledVersion, string? installId = null)
     {
-        var installed = InstalledPayloadPath(programData);
+        var installed = InstalledPayloadPath(programData, installId);
         if (installed is null || string.Equals(Path.GetFullPath(installed), Path.GetFullPath(payloadDirectory), StringComparison.Ordinal))
             return null;
         return (installed, Path.GetFileName(installed));
     }
 
     /// <summary>
-    /// The installed payload: the highest version folder under ProgramData\Valtalix\orcad holding a
-    /// receipt (a staging or emptied folder has none; a transaction's backup copy is skipped). Null
-    /// when there is none.
+    /// The installed payload: the highest version folder under ProgramData\Valtalix\orcad whose
+    /// receipt names <paramref name="installId"/>, since an installation not yet moved to a newer
+    /// version still loads its own; else the highest holding a receipt (a staging or emptied folder
+    /// has none). Null when there is none.
     /// </summary>
-    public static string? InstalledPayloadPath(string programData)
+    public static string? InstalledPayloadPath(string programData, string? installId = null)
     {
-        var orcad = Path.Combine(programData, "Valtalix", "orcad");
-        if (!Directory.Exists(orcad)) return null;
-        return Directory.EnumerateDirectories(orcad)
-            .Where(directory => !directory.EndsWith(".valtalix-backup", StringComparison.Ordinal) && File.Exists(Path.Combine(directory, ReceiptName)))
+        var receipted = VersionFolders(programData)
+            .Where(directory => File.Exists(Path.Combine(directory, ReceiptName)))
             .OrderByDescending(directory => Path.GetFileName(directory), Comparer<string>.Create(PayloadVersions.Compare))
-            .FirstOrDefault();
+            .ToArray();
+        return receipted.FirstOrDefault(directory => installId is not null && InstallIds(directory).Contains(installId)) ?? receipted.FirstOrDefault();
     }
 
     /// <summary>
-    /// Removes every payload folder older than <paramref name="currentVersion"/> through its
-    /// receipt, as an uninstall would: only listed files with their recorded hash go, and a folder
-    /// with anything else in it stays. Runs after the install, so problems are reported, never thrown.
+    /// Moves the installations that <paramref name="currentVersion"/>'s receipt names off every
+    /// older payload folder, as an uninstall drops one id. A folder no installation is left in
+    /// loses its files through its receipt, as an uninstall would: only listed files with their
+    /// recorded hash go, and a folder with anything else in it stays. One that still names an
+    /// installation keeps its files, since that installation's hook still loads them. Runs after
+    /// the install, so problems are reported, never thrown.
     /// </summary>
     public static void RemoveSupersededVersions(string programData, string currentVersion, Action<string> report)
     {
         var orcad = Path.Combine(programData, "Valtalix", "orcad");
-        if (!Directory.Exists(orcad)) return;
         var uninstall = new Uninstall(new WritePolicy([orcad]));
-        foreach (var directory in Directory.EnumerateDirectories(orcad))
+        var moved = InstallIds(SafePaths.Inside(orcad, currentVersion));
+        foreach (var directory in VersionFolders(programData))
         {
             var version = Path.GetFileName(directory);
             if (PayloadVersions.Compare(version, currentVersion) >= 0) continue;
             try
             {
                 if (new Verify().ReadReceipt(directory) is not { } receipt) continue;
-                // A null install id removes the folder whatever installations the old receipt names:
-                // they are moved to the current version by their own next install.
+                var remaining = (receipt.InstallIds ?? []).Where(id => !moved.Contains(id)).ToArray();
+                if (remaining.Length > 0)
+                {
+                    if (remaining.Length < (receipt.InstallIds ?? []).Length)
+                        Valtalix.Agent.Core.Install.Uninstall.WriteReceipt(Path.Combine(directory, ReceiptName), receipt with { InstallIds = remaining });
+                    report("kept superseded OrCAD payload " + version + ": " + remaining.Length + " other installation(s) still load it.");
+                    continue;
+                }
                 var removed = uninstall.RemoveReceiptListedFiles(directory, InstalledPayload.FromReceipt("orcad-capture", receipt), null);
                 report(removed ? "removed superseded OrCAD payload " + version + "." : "kept superseded OrCAD payload " + version + ": it holds files Valtalix did not install or that changed.");
             }
@@ -157,6 +166,24 @@ public sealed class CapAutoLoadStrategy(WritePolicy policy) : IOrcadHookStrategy
                 report("could not remove superseded OrCAD payload " + version + ": " + exception.Message);
             }
         }
+    }
+
+    /// <summary>
+    /// The payload version folders under ProgramData\Valtalix\orcad, walked the same way by every
+    /// caller: a transaction's backup copy is not an installed version.
+    /// </summary>
+    internal static IEnumerable<string> VersionFolders(string programData)
+    {
+        var orcad = Path.Combine(programData, "Valtalix", "orcad");
+        if (!Directory.Exists(orcad)) return [];
+        return Directory.EnumerateDirectories(orcad).Where(directory => !directory.EndsWith(".valtalix-backup", StringComparison.Ordinal));
+    }
+
+    /// <summary>The installations a version folder's receipt names; none when it has no readable receipt.</summary>
+    private static string[] InstallIds(string directory)
+    {
+        try { return new Verify().ReadReceipt(directory)?.InstallIds ?? []; }
+        catch (JsonException) { return []; }
     }
 
     /// <summary>A marker that cannot be read is not ours.</summary>

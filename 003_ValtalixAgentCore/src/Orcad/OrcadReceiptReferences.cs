@@ -13,14 +13,12 @@ public static class OrcadReceiptReferences
     /// <summary>
     /// True when a receipt in any payload version folder still names an installation other than
     /// <paramref name="installId"/>. Every version counts, so a superseded folder that could not be
-    /// removed still keeps the shared files for the installation it names.
+    /// removed, or that an installation not yet updated still loads, keeps the shared files for it.
     /// </summary>
     public static bool HasOtherInstall(string programData, string installId)
     {
-        var orcad = Path.Combine(programData, "Valtalix", "orcad");
-        if (!Directory.Exists(orcad)) return false;
         var verify = new Verify();
-        foreach (var directory in Directory.EnumerateDirectories(orcad))
+        foreach (var directory in CapAutoLoadStrategy.VersionFolders(programData))
         {
             // A receipt that cannot be read names nobody; it is the same as none.
             try
