@@ -179,8 +179,11 @@ public sealed class CapAutoLoadStrategy(WritePolicy policy) : IOrcadHookStrategy
         return Directory.EnumerateDirectories(orcad).Where(directory => !directory.EndsWith(".valtalix-backup", StringComparison.Ordinal));
     }
 
-    /// <summary>The installations a version folder's receipt names; none when it has no readable receipt.</summary>
-    private static string[] InstallIds(string directory)
+    /// <summary>
+    /// The installations a version folder's receipt names; none when it has no receipt, and a
+    /// receipt that cannot be read names nobody either.
+    /// </summary>
+    internal static string[] InstallIds(string directory)
     {
         try { return new Verify().ReadReceipt(directory)?.InstallIds ?? []; }
         catch (JsonException) { return []; }

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Valtalix.Agent.Core.Install;
-
 namespace Valtalix.Agent.Core.Orcad;
 
 /// <summary>
@@ -15,19 +12,7 @@ public static class OrcadReceiptReferences
     /// <paramref name="installId"/>. Every version counts, so a superseded folder that could not be
     /// removed, or that an installation not yet updated still loads, keeps the shared files for it.
     /// </summary>
-    public static bool HasOtherInstall(string programData, string installId)
-    {
-        var verify = new Verify();
-        foreach (var directory in CapAutoLoadStrategy.VersionFolders(programData))
-        {
-            // A receipt that cannot be read names nobody; it is the same as none.
-            try
-            {
-                if (verify.ReadReceipt(directory)?.InstallIds?.Any(id => !string.Equals(id, installId, StringComparison.Ordinal)) == true)
-                    return true;
-            }
-            catch (JsonException) { }
-        }
-        return false;
-    }
+    public static bool HasOtherInstall(string programData, string installId) =>
+        CapAutoLoadStrategy.VersionFolders(programData).Any(directory =>
+            CapAutoLoadStrategy.InstallIds(directory).Any(id => !string.Equals(id, installId, StringComparison.Ordinal)));
 }
