@@ -68,7 +68,8 @@ internal static class Program
     private static string DesktopExecutable()
     {
         if (!OperatingSystem.IsWindows()) return "";
-        var exe = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valtalix\Desktop")?.GetValue("ExePath") as string;
+        using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valtalix\Desktop");
+        var exe = key?.GetValue("ExePath") as string;
         return !string.IsNullOrWhiteSpace(exe) && File.Exists(exe) ? exe : "";
     }
 

@@ -93,7 +93,8 @@ internal static class BrokerTrust {
                 return (timedOut, null);
             }
         }
-        else if (policy.Verifier is null) return (BrokerTrustResult.Trusted, null);
+        // Neither Windows nor macOS: no broker signature can be checked, so none is trusted.
+        else if (policy.Verifier is null) return (BrokerTrustResult.Untrusted, null);
 
         try
         {

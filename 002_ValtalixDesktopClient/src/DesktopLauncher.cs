@@ -19,7 +19,8 @@ internal static class DesktopLauncher
         }
 
         // A missing key or value yields null, which is reported as not installed.
-        var exe = Registry.CurrentUser.OpenSubKey("Software\\Valtalix\\Desktop")?.GetValue("ExePath") as string;
+        using var key = Registry.CurrentUser.OpenSubKey("Software\\Valtalix\\Desktop");
+        var exe = key?.GetValue("ExePath") as string;
         if (string.IsNullOrWhiteSpace(exe) || !File.Exists(exe))
         {
             throw new DesktopNotInstalledException("app_not_installed", "Valtalix Desktop is not installed for this user.");

@@ -59,10 +59,10 @@ public sealed class AltiumExtensionsRegistry {
  /// </summary>
  private static int FindTagStart(string text,int candidate){for(int offset=-2;offset<=2;offset++){int index=candidate+offset;if(index>=0&&index<text.Length&&text[index]=='<')return index;}throw new InvalidDataException("XML root close tag was not found.");}
  /// <summary>
- /// Returns the index just past the matching close tag. Comments, &lt;! and &lt;? nodes, and
- /// self-closing tags leave the depth unchanged.
+ /// Returns the index just past the matching close tag, or past the start tag itself when that is
+ /// self-closing. Comments, &lt;! and &lt;? nodes, and nested self-closing tags leave the depth unchanged.
  /// </summary>
- private static int FindElementEnd(string text,int start){int depth=0;for(int i=start;i<text.Length;){int open=text.IndexOf('<',i);if(open<0)break;if(text.AsSpan(open).StartsWith("<!--")){int comment=text.IndexOf("-->",open,StringComparison.Ordinal);if(comment<0)break;i=comment+3;continue;}int close=FindTagEnd(text,open);if(open+1<text.Length && text[open+1]=='/'){if(--depth==0)return close+1;}else if(open+1<text.Length&&text[open+1]!='!'&&text[open+1]!='?'&&text[close-1]!='/')depth++;i=close+1;}throw new InvalidDataException("Unterminated XML element.");}
+ private static int FindElementEnd(string text,int start){int depth=0;for(int i=start;i<text.Length;){int open=text.IndexOf('<',i);if(open<0)break;if(text.AsSpan(open).StartsWith("<!--")){int comment=text.IndexOf("-->",open,StringComparison.Ordinal);if(comment<0)break;i=comment+3;continue;}int close=FindTagEnd(text,open);if(open+1<text.Length && text[open+1]=='/'){if(--depth==0)return close+1;}else if(open+1<text.Length&&text[open+1]!='!'&&text[open+1]!='?'){if(text[close-1]!='/')depth++;else if(depth==0)return close+1;}i=close+1;}throw new InvalidDataException("Unterminated XML element.");}
  private static byte[] Encode(string text,Encoding encoding,bool bom){byte[] body=encoding.GetBytes(text);return bom?encoding.GetPreamble().Concat(body).ToArray():body;}
  /// <summary>
  /// Checks for a BOM first. Without one, the declared name is read from the first 200 bytes,

@@ -11,6 +11,9 @@ using var client = new ValtalixDesktopClient(new ValtalixDesktopClientOptions
     ExtensionVersion = "1.0.0",
     // Short, so a machine without Desktop answers quickly instead of after 5 s per call.
     ConnectTimeout = TimeSpan.FromSeconds(1),
+    // The stand-in is not signed, and off Windows and macOS no broker signature can be checked:
+    // an example run skips the check (with a warning on stderr). A shipped extension leaves it off.
+    AllowUnsignedBroker = true,
 });
 
 await Show("hello", async () =>

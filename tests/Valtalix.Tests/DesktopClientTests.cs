@@ -24,10 +24,11 @@ public sealed class DesktopClientTests
 
     private static ValtalixDesktopClient Client(string pipe, int minTtl = 300, bool launch = true,
         Func<NamedPipeClientStream, BrokerServerIdentity?>? identity = null,
-        SignatureVerificationResult verdict = SignatureVerificationResult.Trusted, bool unsigned = false, int requestMs = 30_000) =>
+        SignatureVerificationResult verdict = SignatureVerificationResult.Trusted, bool? unsigned = null, int requestMs = 30_000) =>
         new(new ValtalixDesktopClientOptions
         {
-            AllowUnsignedBroker = unsigned,
+            // The test broker is not signed: only a client that checks an identity of its own checks it.
+            AllowUnsignedBroker = unsigned ?? identity is null,
             RequestTimeout = TimeSpan.FromMilliseconds(requestMs),
             Product = "kicad-test",
             ProductVersion = "9.0",
@@ -298,17 +299,19 @@ public sealed class DesktopClientTests
     }
 
     // The trust decision comes before the write: a rejected, unidentified or unanswered check sends
-    // nothing; AllowUnsignedBroker skips the check.
+    // nothing; AllowUnsignedBroker skips the check. With no check at all (no override, and on Linux
+    // no signature to read) the broker is not trusted.
     [Theory]
     [InlineData(SignatureVerificationResult.Invalid, true, false, "untrusted_broker")]
     [InlineData(SignatureVerificationResult.Trusted, false, false, "untrusted_broker")]
+    [InlineData(SignatureVerificationResult.Trusted, null, false, "untrusted_broker")]
     [InlineData(SignatureVerificationResult.TimedOut, true, false, "broker_verify_timeout")]
     [InlineData(SignatureVerificationResult.Invalid, true, true, "signed_in")]
-    public async Task BrokerTrustDecidesBeforeAnythingIsSent(SignatureVerificationResult verdict, bool identified, bool unsigned, string outcome)
+    public async Task BrokerTrustDecidesBeforeAnythingIsSent(SignatureVerificationResult verdict, bool? identified, bool unsigned, string outcome)
     {
         await using var broker = new TestBroker(_ => Ok(Hello));
         using var client = Client(broker.Pipe, verdict: verdict, unsigned: unsigned,
-            identity: _ => identified ? new BrokerServerIdentity("/absent/" + Guid.NewGuid(), "1@2") : null);
+            identity: identified is null ? null : _ => identified.Value ? new BrokerServerIdentity("/absent/" + Guid.NewGuid(), "1@2") : null);
 
         Assert.Equal(outcome, await Outcome(async () => (await client.HelloAsync()).State));
         Assert.Equal(unsigned ? 1 : 0, broker.Requests.Count);

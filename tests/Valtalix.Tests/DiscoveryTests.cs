@@ -112,9 +112,16 @@ public sealed class DiscoveryTests
     {
         using var self = Process.GetCurrentProcess();
         var name = self.ProcessName + ".exe";
-        var listed = new SystemProcessLister(name.ToUpperInvariant()).List();
+        var lister = new SystemProcessLister(name.ToUpperInvariant());
+        var listed = lister.List();
         Assert.Contains(listed, p => p.Name == name && p.Path == Environment.ProcessPath);
         Assert.All(listed.Where(p => p.Name != name), p => Assert.Null(p.Path));
+
+        // Each call reads the table again: a process started after the first call is listed.
+        if (OperatingSystem.IsWindows()) return;
+        using var started = Process.Start("sleep", "30");
+        try { Assert.Contains(lister.List(), p => p.Name == "sleep.exe"); }
+        finally { started.Kill(); }
     }
 
     private const string Ours = "<Item HRID=\"Valtalix\" Guid=\"c9cd38c8-865e-41de-884b-7237f9be25ac\"><Path>x</Path></Item>";
@@ -124,6 +131,9 @@ public sealed class DiscoveryTests
     [InlineData("\uFEFF<Extensions>" + Ours + "</Extensions>", "\uFEFF<Extensions></Extensions>", RegistryEntryKind.Ours)]
     [InlineData("<Extensions>\r\n  <Item HRID=\"Other\" Guid=\"1\"/>\r\n  " + Ours + "\r\n</Extensions>\r\n",
         "<Extensions>\r\n  <Item HRID=\"Other\" Guid=\"1\"/>\r\n</Extensions>\r\n", RegistryEntryKind.Ours)]
+    // Our entry self-closed ends at its own tag, not at a later sibling's close tag.
+    [InlineData("<Extensions>\n  <Item HRID=\"Valtalix\" Guid=\"C9CD38C8-865E-41DE-884B-7237F9BE25AC\"/>\n  <Item HRID=\"Other\" Guid=\"1\"><Path>x</Path></Item>\n</Extensions>\n",
+        "<Extensions>\n  <Item HRID=\"Other\" Guid=\"1\"><Path>x</Path></Item>\n</Extensions>\n", RegistryEntryKind.Ours)]
     // HRID and Guid must both match; one alone is someone else's entry, left byte for byte.
     [InlineData("<Extensions>\n  <Item HRID=\"Valtalix\" Guid=\"1\"><Path>x</Path></Item>\n</Extensions>\n", null, RegistryEntryKind.Foreign)]
     public void RemoveTakesOutOnlyOurEntry(string input, string? expected, RegistryEntryKind prior)

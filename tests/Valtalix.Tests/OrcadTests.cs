@@ -238,14 +238,14 @@ public sealed class OrcadHookTests
 }
 
 /// <summary>
-/// The shim the agent embeds, run as a process against a broker that answers on the socket
+/// The shim the agent embeds, run as a process against a broker that listens on the socket
 /// ValtalixEndpoints.Broker names under a temporary XDG_RUNTIME_DIR.
 /// </summary>
 public sealed class TokenShimProgramTests
 {
     [Theory]
-    [InlineData("signed-in", null, 0, "\"accessToken\"")]
-    [InlineData("signed-out", null, 1, "not_signed_in")]
+    // Off Windows and macOS no broker signature can be checked, so a broker that answers is not trusted.
+    [InlineData("unsigned", null, 2, "untrusted_broker")]
     [InlineData("absent", null, 1, "app_not_installed")]
     [InlineData("absent", "abc", 3, "invalid_timeout")]
     public async Task The_shim_exits_with_the_outcome_code(string broker, string? timeout, int exit, string printed)
@@ -260,7 +260,7 @@ public sealed class TokenShimProgramTests
             using (var file = File.Create(shim)) resource.CopyTo(file);
             File.SetUnixFileMode(shim, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             using var stop = new CancellationTokenSource();
-            var serving = broker == "absent" ? Task.CompletedTask : ServeAsync(Path.Combine(runtime, ".valtalix", "broker.sock"), broker == "signed-in", stop.Token);
+            var serving = broker == "absent" ? Task.CompletedTask : ServeAsync(Path.Combine(runtime, ".valtalix", "broker.sock"), stop.Token);
 
             var start = new ProcessStartInfo(shim, ["--product", "orcad-capture", "--product-version", "23.1.0", "--extension-id", "valtalix-orcad-capture", "--extension-version", "1.0.0"])
             { RedirectStandardOutput = true };
@@ -277,29 +277,12 @@ public sealed class TokenShimProgramTests
         finally { Directory.Delete(runtime, recursive: true); }
     }
 
-    /// <summary>Answers hello with an empty result and getToken by sign-in state, one line per connection.</summary>
-    private static async Task ServeAsync(string socket, bool signedIn, CancellationToken stop)
+    /// <summary>A broker that is not signed: it takes a connection on the socket and never answers.</summary>
+    private static async Task ServeAsync(string socket, CancellationToken stop)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(socket)!);
-        NamedPipeServerStream Listen() => new(socket, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        var server = Listen();
-        try
-        {
-            while (true)
-            {
-                await server.WaitForConnectionAsync(stop);
-                // The next instance listens before this one closes: off Windows, closing the last
-                // instance removes the socket, and the shim would find no broker for its getToken.
-                await using var pipe = server;
-                server = Listen();
-                var line = await new StreamReader(pipe).ReadLineAsync(stop) ?? "";
-                var reply = !line.Contains("getToken") ? """{"ok":true,"result":{}}"""
-                    : signedIn ? """{"ok":true,"result":{"accessToken":"t","tokenType":"Bearer","expiresAt":4102444800}}"""
-                    : """{"ok":false,"error":{"code":"not_signed_in","message":"Sign in first."}}""";
-                await pipe.WriteAsync(Encoding.UTF8.GetBytes(reply + "\n"), stop);
-                await pipe.FlushAsync(stop);
-            }
-        }
-        finally { await server.DisposeAsync(); }
+        await using var server = new NamedPipeServerStream(socket, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        await server.WaitForConnectionAsync(stop);
+        await Task.Delay(Timeout.Infinite, stop);
     }
 }

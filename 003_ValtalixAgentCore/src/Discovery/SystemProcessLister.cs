@@ -8,11 +8,9 @@ namespace Valtalix.Agent.Core.Discovery;
 /// <summary>Enumerates the running processes that Valtalix's supported tools use.</summary>
 public sealed class SystemProcessLister : IProcessLister
 {
-    // The process table is read once per lister and reused by every caller of List().
-    private ProcessImage[]? _snapshot;
-
-    /// <summary>Enumerates the lazily materialized array rather than a public mutable array.</summary>
-    public IEnumerable<ProcessImage> List() => _snapshot ??= Snapshot();
+    /// <summary>Reads the process table again on every call, so a tool started or closed since the
+    /// last call is seen.</summary>
+    public IEnumerable<ProcessImage> List() => Snapshot();
 
     /// <summary>
     /// Each Process is disposed inside the projection, so the snapshot holds only names and paths,

@@ -22,11 +22,17 @@ public sealed class WindowsRegistry : IRegistry
 
     [SupportedOSPlatform("windows")]
     private static IEnumerable<string> WindowsSubKeys(string path, bool view32)
-        => Open(path, view32)?.GetSubKeyNames() ?? [];
+    {
+        using var key = Open(path, view32);
+        return key?.GetSubKeyNames() ?? [];
+    }
 
     [SupportedOSPlatform("windows")]
     private static string? WindowsGetValue(string path, string name, bool view32)
-        => Open(path, view32)?.GetValue(name)?.ToString();
+    {
+        using var key = Open(path, view32);
+        return key?.GetValue(name)?.ToString();
+    }
 
     [SupportedOSPlatform("windows")]
     private static RegistryKey? Open(string path, bool view32)
