@@ -238,8 +238,8 @@ public static class Authenticode
 
         // The count is checked before the chain pointer is followed, so a signer with no chain
         // yields null instead of a dereference.
-        var certificates = Marshal.ReadInt32(signer, 12);
-        var certificateRoot = certificates < 1 ? 0 : Marshal.ReadIntPtr(signer, 16);
+        var certificateCount = Marshal.ReadInt32(signer, 12);
+        var certificateRoot = certificateCount < 1 ? 0 : Marshal.ReadIntPtr(signer, 16);
         if (certificateRoot == 0)
         {
             return null;

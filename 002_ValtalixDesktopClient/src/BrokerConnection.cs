@@ -153,7 +153,7 @@ internal static class BrokerConnection
                             $"{budgetShown} (broker_verify_timeout); " +
                             "the broker was neither trusted nor rejected.");
                         throw new BrokerVerificationTimeoutException(
-                            "broker_verify_timeout",
+                            BrokerVerificationTimeoutException.ErrorCode,
                             "Valtalix Desktop client could not verify the Valtalix Desktop signature " +
                             $"in time ({budgetShown}).");
                     default:

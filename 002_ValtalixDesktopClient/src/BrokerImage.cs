@@ -13,7 +13,7 @@ internal sealed class BrokerImage : IDisposable
     /// before it is trusted.</summary>
     internal const ulong NeverRunCycles = 1_000_000;
 
-    private readonly FileStream _file;
+    private readonly FileStream _stream;
     /// <summary>
     /// Owned by the image together with the stream, and released only in Dispose. The stream keeps
     /// the executable pinned for the image's lifetime.
@@ -32,7 +32,7 @@ internal sealed class BrokerImage : IDisposable
         Path = path;
         Instance = instance;
         File = file;
-        _file = stream;
+        _stream = stream;
         _process = process;
     }
 
@@ -60,7 +60,7 @@ internal sealed class BrokerImage : IDisposable
     /// bytes the signature is verified against are the bytes the broker will
     /// execute.
     /// https://learn.microsoft.com/en-us/windows/win32/fileio/creating-and-opening-files</summary>
-    public SafeFileHandle Handle => _file.SafeFileHandle;
+    public SafeFileHandle Handle => _stream.SafeFileHandle;
 
     /// <summary>
     /// Binds the process at <paramref name="processId"/> to its executable.
@@ -194,7 +194,7 @@ internal sealed class BrokerImage : IDisposable
 
     public void Dispose()
     {
-        _file.Dispose();
+        _stream.Dispose();
         _process.Dispose();
     }
 

@@ -51,9 +51,7 @@ internal static class BrokerTrust {
             // A null identity from the override rejects the broker outright.
             if (serverIdentity is not { } serverIdentityValue)
                 return (BrokerTrustResult.Untrusted, null);
-            var (resolvedImage, resolvedInstance, _) = serverIdentityValue;
-            image = resolvedImage;
-            brokerInstance = resolvedInstance;
+            (image, brokerInstance, _) = serverIdentityValue;
         }
         else if (policy.ProcessProbe is not null || OperatingSystem.IsWindows())
         {
@@ -89,8 +87,7 @@ internal static class BrokerTrust {
             }
             catch (TimeoutException)
             {
-                var timedOut = BrokerTrustResult.VerificationTimedOut;
-                return (timedOut, null);
+                return (BrokerTrustResult.VerificationTimedOut, null);
             }
         }
         // Neither Windows nor macOS: no broker signature can be checked, so none is trusted.

@@ -57,10 +57,10 @@ internal readonly record struct BrokerFileIdentity(long Size, long LastWriteUtcT
             ulong length = ((ulong)information.FileSizeHigh << 32) | information.FileSizeLow;
             // The low word is cast to uint first so a negative int does not sign-extend over the
             // high word.
-            long ticks = ((long)information.LastWriteTime.dwHighDateTime << 32) | (uint)information.LastWriteTime.dwLowDateTime;
+            long fileTime = ((long)information.LastWriteTime.dwHighDateTime << 32) | (uint)information.LastWriteTime.dwLowDateTime;
             // FILETIME counts 100 ns since 1601. Conversion to DateTime ticks makes both platform
             // branches use the same unit.
-            DateTime writeUtc = DateTime.FromFileTimeUtc(ticks);
+            DateTime writeUtc = DateTime.FromFileTimeUtc(fileTime);
             return new BrokerFileIdentity(
                 (long)length,
                 writeUtc.Ticks,

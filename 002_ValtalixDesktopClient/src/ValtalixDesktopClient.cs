@@ -178,7 +178,7 @@ public sealed class ValtalixDesktopClient : IDisposable
     }
 
     /// <summary>
-    /// The host-driven one-tap flow (Tier 3, ADR 048): Valtalix Desktop creates the local bundle,
+    /// The host-driven one-tap flow (ADR 048): Valtalix Desktop creates the local bundle,
     /// uploads it to the bound org with its own stored token, and returns a server-issued, code-free
     /// bundle id. The host names only the bound org (who-attachment); no path, token, or URL.
     /// </summary>
@@ -351,7 +351,7 @@ public sealed class ValtalixDesktopClient : IDisposable
             // from scratch - matching the hosts' previous behaviour.
             TrustCacheMaxAge = _options.TrustCacheMaxAge,
             ServerIdentity = _options.ServerIdentityOverride,
-            // Mac (ADR 057 / Tier 7 parity): pin the verifier leaf + institutional anchor
+            // Mac (ADR 057): pin the verifier leaf + institutional anchor
             // instead of the retired Apple Developer ID OID floor. A null override resolves
             // to the published placeholder requirement, which (by design) verifies nothing -
             // that is what keeps the allow-unsigned-for-development escape hatch working
