@@ -1,5 +1,4 @@
 using Valtalix.Desktop.Client.Cli;
-using System.Security.Principal;
 
 internal class Program
 {

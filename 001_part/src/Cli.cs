@@ -15,7 +15,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
-using AgentVersionInfo = System.Diagnostics.FileVersionInfo;
+using System.Diagnostics;
 
 /// <summary>
 /// Command dispatcher for the agent. Exit codes 0, 2-5, 10 and 11 are the values callers act on,
@@ -83,10 +83,9 @@ internal static class Cli
         // recognised.
         if (args.Length % 2 != 0) { Console.Error.WriteLine("pipe-host: arguments come in pairs"); return InvalidArgs; }
 
-        Stream stdin = Console.OpenStandardInput(), stdout = Console.OpenStandardOutput();
         // The using declarations dispose both standard streams when the relay returns, whichever
         // branch it took.
-        using var e1 = stdin; using var e2 = stdout;
+        using Stream stdin = Console.OpenStandardInput(), stdout = Console.OpenStandardOutput();
         if (OperatingSystem.IsWindows())
         {
             // An elevated pipe-host would let any page in that browser drive Windows. `--path` is
@@ -113,8 +112,8 @@ internal static class Cli
             Console.Error.WriteLine("pipe-host: --endpoint hosts or an absolute --path is required");
             return InvalidArgs;
         }
-        var host2 = new PipeHost(first => UnixOwnerOnlyPipe.Create(path, first), path, stdin, stdout);
-        return await host2.RunAsync();
+        var unixHost = new PipeHost(first => UnixOwnerOnlyPipe.Create(path, first), path, stdin, stdout);
+        return await unixHost.RunAsync();
     }
 
     public static async Task<int> RunAsync(string[] args)
@@ -259,7 +258,7 @@ internal static class Cli
         try { folder = PayloadFolder.Open(args[1]); }
         // A folder that cannot be parsed is an extraction problem, not a Valtalix defect: say
         // so, instead of letting the handler fall through to the generic Internal catch-all.
-        catch (Exception problem) when (problem is InvalidDataException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception problem) when (problem is InvalidDataException or IOException or UnauthorizedAccessException or JsonException)
         {
             return Error("payload_invalid", "The extension download is not a valid Valtalix extension: " + problem.Message, InvalidArgs);
         }
@@ -296,7 +295,7 @@ internal static class Cli
                         throw new InvalidDataException("The extension download could not be checked in time: Windows did not finish checking its signature (it may need the network to check the certificate). Check the connection and try again.");
                     if (result != SignatureVerificationResult.Valid)
                         throw new InvalidDataException(
-                            $"{"The extension download is not validly signed by Valtalix. Nothing was installed."} ({file.Path} is not signed by {BrokerTrustPublisher}.)");
+                            $"The extension download is not validly signed by Valtalix. Nothing was installed. ({file.Path} is not signed by {BrokerTrustPublisher}.)");
                 }
             }
             catch (InvalidDataException refusal)
@@ -410,7 +409,7 @@ internal static class Cli
             InstallReceipt? ReadOrNull(string directory)
             {
                 try { return verify.ReadReceipt(directory); }
-                catch (System.Text.Json.JsonException) { return null; }
+                catch (JsonException) { return null; }
             }
             return InstalledPayload.FromReceipt(install.Product,
                 install.ExtensionsRoot is null ? null : ReadOrNull(Path.Combine(install.ExtensionsRoot, "Valtalix")));
@@ -421,7 +420,7 @@ internal static class Cli
         if (installed is null) return InstalledPayload.FromReceipt(install.Product, null);
         InstallReceipt? receipt;
         try { receipt = verify.ReadReceipt(installed); }
-        catch (System.Text.Json.JsonException) { receipt = null; }
+        catch (JsonException) { receipt = null; }
         if (receipt is null)
             return InstalledPayload.FromReceipt(install.Product, null) with { Version = Path.GetFileName(installed.TrimEnd(Path.DirectorySeparatorChar)) };
         return InstalledPayload.FromReceipt(install.Product, receipt);
@@ -554,11 +553,11 @@ internal static class Cli
         var programData = options.Root is null ? @"C:\ProgramData" : Path.Combine(options.Root, "ProgramData");
         var directory = PayloadDirectory(install, manifest, options.Root);
         var allowed = AllowedRoots(install, programData, directory);
-        var policyLog = new WritePolicy(allowed);
+        var policy = new WritePolicy(allowed);
         if (install.Product == "orcad-capture" && options.Root is null)
             ValtalixProgramData.Ensure(Path.Combine(programData, "Valtalix"));
-        var productLock = InstallLock.TryAcquire(LockId(install), out var productLockHandle);
-        if (!productLock)
+        var acquired = InstallLock.TryAcquire(LockId(install), out var productLockHandle);
+        if (!acquired)
             return new(false, "busy", "Another Valtalix operation is already changing this installation.", Busy, null);
         using (productLockHandle)
         {
@@ -585,13 +584,13 @@ internal static class Cli
                 {
                     if (File.Exists(Path.Combine(directory, leftover)))
                     {
-                        policyLog.Demand(Path.Combine(directory, leftover));
+                        policy.Demand(Path.Combine(directory, leftover));
                         File.Delete(Path.Combine(directory, leftover));
                         Console.Error.WriteLine($"Valtalix removed forbidden Altium host assembly '{leftover}' from the extension folder.");
                     }
                 }
             }
-            var transaction = new InstallTransaction(replacer, policyLog);
+            var transaction = new InstallTransaction(replacer, policy);
             transaction.Install(manifest, manifest.Files.Select(file => (file, folder.OpenFile(file))), directory, AgentVersion(), () =>
             {
                 if (registered && install.Product == "altium-designer")
@@ -606,7 +605,7 @@ internal static class Cli
                     File.WriteAllBytes(systemExtension, bytes);
                 }
                 if (registered && install.Product == "orcad-capture")
-                    InstallOrcad(install, programData, manifest, policyLog);
+                    InstallOrcad(install, programData, manifest, policy);
             }, null, registered, stubBlocker, install.Product == "orcad-capture" ? install.Id : null, IsElevated() && options.Root is null);
             // Cleanup runs after the install: a leftover older version is reported, never turned
             // into a failed install.
@@ -697,8 +696,8 @@ internal static class Cli
         }
         foreach (var target in allTargets)
         {
-            var productLock = InstallLock.TryAcquire(LockId(target), out var targetLockHandle);
-            if (!productLock) { warnings.Add(target.Id + ": busy"); log.Line(InstallAllPolicy.ToolName(target) + ": skipped, another Valtalix operation is changing it."); continue; }
+            var acquired = InstallLock.TryAcquire(LockId(target), out var targetLockHandle);
+            if (!acquired) { warnings.Add(target.Id + ": busy"); log.Line(InstallAllPolicy.ToolName(target) + ": skipped, another Valtalix operation is changing it."); continue; }
             using (targetLockHandle)
             {
                 try
@@ -713,7 +712,7 @@ internal static class Cli
                     // and clears a folder whose receipt currently names files that are absent.
                     PayloadRecovery.Recover(directory);
                     var allowed = AllowedRoots(target, programData, directory);
-                    var policyLog = new WritePolicy(allowed);
+                    var policy = new WritePolicy(allowed);
                     // No elevation logic here: nothing elevates per target, one elevation
                     // above already handles every restricted target in a single prompt.
                     var preflight = InstallPreflight.Default().Check(target, programData, directory, allowed, false);
@@ -730,7 +729,7 @@ internal static class Cli
                     // else; a folder with unknown content is refused whole instead of being half-wiped.
                     if (target.Product == "altium-designer")
                     {
-                        if (!new Uninstall(policyLog).RemoveAltiumFolder(directory, manifest))
+                        if (!new Uninstall(policy).RemoveAltiumFolder(directory, manifest))
                             throw new InvalidDataException("Altium extension folder contains unknown content or has no valid Valtalix receipt.");
                         // Touches the discovered per-user Extensions.Registry only, and only a
                         // confirmed-Valtalix entry; anything else is left alone.
@@ -747,7 +746,7 @@ internal static class Cli
                     OrcadHookPlan? planForCleanup = null;
                     if (target.Product == "orcad-capture")
                     {
-                        var capture = new CapAutoLoadStrategy(policyLog);
+                        var capture = new CapAutoLoadStrategy(policy);
                         // The hook plan is computed while the receipt's files still exist. The
                         // first pass removes only what belongs to this installation, and the full
                         // pass later reuses the same plan.
@@ -758,10 +757,10 @@ internal static class Cli
                     // Different OrCAD installations can copy the same capAutoLoad payload; only the
                     // last receipt reference may remove shared files.
                     var listedFilesRemoved = target.Product == "altium-designer"
-                        || new Uninstall(policyLog).RemoveReceiptListedFiles(directory, manifest, target.Product == "orcad-capture" ? target.Id : null);
+                        || new Uninstall(policy).RemoveReceiptListedFiles(directory, manifest, target.Product == "orcad-capture" ? target.Id : null);
                     if (target.Product == "orcad-capture")
                     {
-                        var capture = new CapAutoLoadStrategy(policyLog);
+                        var capture = new CapAutoLoadStrategy(policy);
                         // The shared registration and shim go only when this installation's files
                         // were removed and no other OrCAD receipt still refers to them.
                         var removeRegistration = listedFilesRemoved && !OrcadReceiptReferences.HasOtherInstall(programData, target.Id);
@@ -770,7 +769,7 @@ internal static class Cli
 
                         // Remove the installation-level shim only after the last installation
                         // that uses it is gone.
-                        if (removeRegistration) { var shim = Path.Combine(programData, "Valtalix", "bin", "valtalix-token.exe"); policyLog.Demand(shim); if (File.Exists(shim)) File.Delete(shim); }
+                        if (removeRegistration) { var shim = Path.Combine(programData, "Valtalix", "bin", "valtalix-token.exe"); policy.Demand(shim); if (File.Exists(shim)) File.Delete(shim); }
                     }
                     log.Line(InstallAllPolicy.UninstallOutcome(target, listedFilesRemoved, directory, planForCleanup?.HookDirectory) + ".");
                 }
@@ -898,7 +897,7 @@ internal static class Cli
         {
             // The staged copy is verified before it replaces the live shim. A refused copy is
             // deleted and the current shim is left as it was.
-            try { Valtalix.Agent.Core.Security.EmbeddedShimTrust.Verify(temporary, BrokerTrustPublisher, Valtalix.Agent.Core.Security.EmbeddedShimTrust.Timeout); }
+            try { EmbeddedShimTrust.Verify(temporary, BrokerTrustPublisher, EmbeddedShimTrust.Timeout); }
             catch (InvalidDataException) { File.Delete(temporary); throw; }
         }
         // The Windows replacer is used only when there is a shim to replace. A first install is a
@@ -1063,7 +1062,7 @@ internal static class Cli
                 // The raw JSON is parsed again into InstallAllResult. A summary that cannot be
                 // read leaves `child` null, so every deferred target is recorded as failed below.
                 try { child = JsonSerializer.Deserialize(outcome.Document.RootElement.GetRawText(), AgentJsonContext.Default.InstallAllResult); }
-                catch (System.Text.Json.JsonException exception) { log.Line("The elevated agent's summary could not be read: " + exception.Message); }
+                catch (JsonException exception) { log.Line("The elevated agent's summary could not be read: " + exception.Message); }
             }
             foreach (var install in needsElevation)
             {
@@ -1155,11 +1154,10 @@ internal static class Cli
     private static async Task<ElevatedOutcome> RunElevatedAsync(List<string> arguments, InstallLog? log)
     {
         Cancellation.Token.ThrowIfCancellationRequested();
-        // The literal 5 equals InvalidArgs.
-        if (!OperatingSystem.IsWindows()) return new(null, 5, "permission_denied", "Elevation is only available on Windows.");
+        if (!OperatingSystem.IsWindows()) return new(null, InvalidArgs, "permission_denied", "Elevation is only available on Windows.");
         var refusal = ElevatedChildArguments.RefuseElevation(_elevatedChild);
         // A process that is already an elevated child does not start another elevation.
-        if (refusal is not null) return new(null, 5, "permission_denied", refusal);
+        if (refusal is not null) return new(null, InvalidArgs, "permission_denied", refusal);
         var guid = Guid.NewGuid().ToString("N");
         // A fresh GUID per call gives every elevation its own pipe name, so two concurrent runs
         // never connect to each other's result pipe.
@@ -1170,26 +1168,26 @@ internal static class Cli
         // No sink of its own while elevated: its child's output goes to a hidden console the
         // parent does not even know the process of. The parent writes the lines it forwards.
         var childLog = log ?? InstallLog.Open(null);
-        Report("waiting-for-permission", "Waiting for administrator permission");
+        Report(ElevationPhase.WaitingForPermission, ElevationPhase.WaitingForPermissionMessage);
         ElevatedProcess process;
         try
         {
             process = await new WindowsElevator(Environment.ProcessPath ?? throw new InvalidOperationException("Agent path is unavailable.")).ElevateAsync(arguments);
         }
         catch (Win32Exception exception) when (exception.NativeErrorCode == 1223) { return new(null, UacRefused, "uac_refused", "Administrator approval was declined."); }
-        Report("permission-granted", "Administrator approval given");
+        Report(ElevationPhase.PermissionGranted, ElevationPhase.PermissionGrantedMessage);
         using (process)
         {
             // The child has two minutes to connect; after that, its work gets ElevatedWorkTimeout.
-            using var completion = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-            using var elapsed = new CancellationTokenSource();
+            using var connectTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            using var workTimeout = new CancellationTokenSource();
             // CancellationToken.None is used so the exit task never cancels on its own. A child
             // that dies without connecting is caught by the WhenAny below.
             var completed = process.WaitForExitAsync(CancellationToken.None);
             Task? cancellation = null;
             try
             {
-                var connected = server.WaitForConnectionAsync(completion.Token);
+                var connected = server.WaitForConnectionAsync(connectTimeout.Token);
                 var first = await Task.WhenAny(connected, completed);
                 ElevatedOutcome outcome;
                 if (ReferenceEquals(first, completed))
@@ -1204,7 +1202,7 @@ internal static class Cli
                     // The 12-minute work timeout counts from the moment of connection, not from
                     // when the prompt was shown, so time spent at the prompt is not charged
                     // against the work.
-                    elapsed.CancelAfter(ElevatedWorkTimeout);
+                    workTimeout.CancelAfter(ElevatedWorkTimeout);
                     var document = await ResultPipe.ReadResultAsync(server, (stage, text) =>
                     {
                         // Log lines go to the shared log, target records are passed on, and
@@ -1212,11 +1210,11 @@ internal static class Cli
                         if (stage == "log") childLog.Line("elevated: " + text);
                         else if (stage == "target") SendProgress(new Progress(stage, text));
                         else Console.Error.WriteLine($"Valtalix agent (elevated): {text} ({stage}).");
-                    }, elapsed.Token);
+                    }, workTimeout.Token);
                     if (document is null)
                         outcome = new(null, Internal, "elevation_failed", "Elevated agent did not return a result.");
                     else if (ElevatedChildResult.IsCompleted(document.RootElement))
-                        outcome = new(document, 0, "ok", "");
+                        outcome = new(document, Ok, "ok", "");
                     else
                     {
                         var root = document.RootElement;
@@ -1281,7 +1279,7 @@ internal static class Cli
         // Writes synchronously to both outputs and always returns 0. Callers that want another
         // exit code pass it through Error.
         if (_resultPipe is not null) ResultPipe.WriteAsync(_resultPipe, value, typeInfo, CancellationToken.None).GetAwaiter().GetResult();
-        return 0;
+        return Ok;
     }
 
     private static int Error(string code, string message, int exit)
@@ -1295,7 +1293,7 @@ internal static class Cli
     /// </summary>
     private static string AgentVersion()
     {
-        var assembly = (Assembly.GetEntryAssembly() ?? typeof(Cli).Assembly);
+        var assembly = Assembly.GetEntryAssembly() ?? typeof(Cli).Assembly;
         var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? assembly.GetName().Version?.ToString() ?? string.Empty;
         // Example: "1.4.0+3f2a" becomes "1.4.0". A version without '+' comes back unchanged, and a
         // missing version gives "".
@@ -1356,7 +1354,7 @@ internal static class Cli
     /// <summary>
     /// A file without version resources gives a null FileVersion.
     /// </summary>
-    private sealed class FileVersions : IFileVersionReader { public string? GetVersion(string path) => File.Exists(path) ? AgentVersionInfo.GetVersionInfo(path).FileVersion : null; }
+    private sealed class FileVersions : IFileVersionReader { public string? GetVersion(string path) => File.Exists(path) ? FileVersionInfo.GetVersionInfo(path).FileVersion : null; }
     private sealed class RealFiles : IFileSystem
     {
         public bool FileExists(string path) => File.Exists(path);
