@@ -34,8 +34,8 @@ public static class TokenShimHost
             SharedBudget = new SignatureVerificationBudget(budget.Verification),
             ServerIdentity = serverIdentity is null
                 ? null
-                : _ => serverIdentity() is var identity && identity is not null
-                    ? new BrokerServerIdentity(identity.Value.Account, identity.Value.Domain)
+                : _ => serverIdentity() is { } identity
+                    ? new BrokerServerIdentity(identity.Account, identity.Domain)
                     : null,
         };
         // Computed once, outside ConnectAsync, so the deadline and the attempt counter are shared

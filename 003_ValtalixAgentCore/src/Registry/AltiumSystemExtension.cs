@@ -126,7 +126,7 @@ public static class AltiumSystemExtension
         var state = Inspect(current, registration);
         // Update requires an existing entry that belongs to this add-on. Missing and foreign
         // entries both throw.
-        if (state?.Identity != RegistryEntryKind.Ours)
+        if (state.Identity != RegistryEntryKind.Ours)
         {
             throw new InvalidDataException("Altium system extension XML belongs to another extension.");
         }

@@ -169,9 +169,9 @@ public static class PayloadSeal
         // The version, list identifier and sequence number are optional, so each is read only when
         // its tag is present.
         if (trust.PeekTag().HasSameClassAndValue(Asn1Tag.Integer)) trust.ReadInteger();          // version
-        var comprehensive = trust.ReadSequence();      // subject usage
+        var subjectUsage = trust.ReadSequence();       // subject usage
         var usages = new List<string>();
-        while (comprehensive.HasData) usages.Add(comprehensive.ReadObjectIdentifier());
+        while (subjectUsage.HasData) usages.Add(subjectUsage.ReadObjectIdentifier());
         // A trust list whose subject usage lacks the catalog-list identifier is refused, even when
         // validly signed.
         if (!usages.Contains(CatalogListOid))
@@ -196,12 +196,12 @@ public static class PayloadSeal
             var attributes = entry.ReadSetOf();
             while (attributes.HasData)
             {
-                var signer = attributes.ReadSequence();
-                var signatureType = signer.ReadObjectIdentifier();
-                var values = signer.ReadSetOf();
+                var attribute = attributes.ReadSequence();
+                var attributeType = attribute.ReadObjectIdentifier();
+                var values = attribute.ReadSetOf();
                 while (values.HasData)
                 {
-                    if (signatureType != IndirectDataOid)
+                    if (attributeType != IndirectDataOid)
                     {
                         // Values of other attribute types are skipped whole, so the reader stays
                         // aligned on the next value.
